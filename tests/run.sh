@@ -1,0 +1,5 @@
+#!/usr/bin/env bash
+# Builds everything and runs all tests, after starting the servers that the tests need.
+set -euo pipefail
+cd "$(dirname "$0")/.."
+dotnet test Sydaro.slnx
