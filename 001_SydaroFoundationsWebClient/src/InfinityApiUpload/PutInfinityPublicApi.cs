@@ -156,11 +156,9 @@ namespace Sydaro.Foundations.WebClient.InfinityApiUpload
                 };
             }
 
-            // Finished is never set on this response, so IndicatesSuccess returns false even after
-            // a successful upload.
             var response2 = fileTransferStatistics != null
                 ? new InfinityApiPutResponse(fileTransferStatistics.BytesTransferred,
-                    fileTransferStatistics.TransferDuration)
+                    fileTransferStatistics.TransferDuration) { Finished = fileTransferStatistics.TransferFinished }
                 : new InfinityApiPutResponse();
             // This throws if the deserialized result is null, for example when the reply body is
             // empty.
