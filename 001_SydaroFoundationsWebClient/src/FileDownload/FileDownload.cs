@@ -140,11 +140,9 @@ namespace Sydaro.Foundations.WebClient.FileDownload
 
         private WebClientResponse DownloadLocalFile(string destinationPath, Uri sourceUri, CancellationToken cancellationToken)
         {
-            // AbsolutePath stays percent-encoded, so names containing spaces are reported as not
-            // found.
-            if (!File.Exists(sourceUri.AbsolutePath))
+            if (!File.Exists(sourceUri.LocalPath))
             {
-                return new WebClientResponse { StatusCode = HttpStatusCode.SeeOther, ErrorMsg = "Source file " + sourceUri.AbsolutePath + " not found" };
+                return new WebClientResponse { StatusCode = HttpStatusCode.SeeOther, ErrorMsg = "Source file " + sourceUri.LocalPath + " not found" };
             }
 
             WebClientResponse response;
@@ -155,7 +153,7 @@ namespace Sydaro.Foundations.WebClient.FileDownload
                 // leaves an empty file, which the finally block removes.
                 using (var destinationFileStream = new FileStream(destinationPath, FileMode.Create))
                 {
-                    using (var sourceFileStream = new FileStream(sourceUri.AbsolutePath, FileMode.Open, FileAccess.Read, FileShare.Read, MaxBufferSizeBytes))
+                    using (var sourceFileStream = new FileStream(sourceUri.LocalPath, FileMode.Open, FileAccess.Read, FileShare.Read, MaxBufferSizeBytes))
                     {
                         stats = WebThrottle.CopyStreamWithThrottle(sourceFileStream, destinationFileStream, BitRateKbps, cancellationToken);
                     }

@@ -165,11 +165,9 @@ namespace Sydaro.Foundations.WebClient.FileUpload
                         InputStream = fileStream,
                         BucketName = s3Uri.Bucket
                     };
-                    var task = s3.PutObjectAsync(putRequest);
-                    // Blocks on the async call; failures arrive wrapped in AggregateException and
-                    // fall to the general catch below, not the AmazonS3Exception one.
-                    task.Wait();
-                    var putResponse = task.Result;
+                    // Blocks on the async call; S3's own errors arrive unwrapped, so the
+                    // AmazonS3Exception catch below takes them.
+                    var putResponse = s3.PutObjectAsync(putRequest).GetAwaiter().GetResult();
                     transferStatistics.TransferFinished = true;
 
                     // S3 doesn't report how many bytes were transferred, but we have the file length and transfer start time.
@@ -357,9 +355,8 @@ namespace Sydaro.Foundations.WebClient.FileUpload
                     }
 
                     var destPathAndQuery = destinationUri.PathAndQuery;
-                    // OpenWrite does not truncate, so an existing longer remote file keeps its
-                    // trailing bytes.
-                    using (var sftpFileStream = sftpClient.OpenWrite(destPathAndQuery))
+                    // Create truncates an existing remote file, so none of its old bytes remain.
+                    using (var sftpFileStream = sftpClient.Create(destPathAndQuery))
                     {
                         stats = WebThrottle.CopyStreamWithThrottle(fileStream, sftpFileStream, BitRateKbps, cancellationToken);
                         sftpFileStream.Close();
@@ -382,9 +379,8 @@ namespace Sydaro.Foundations.WebClient.FileUpload
             try
             {
                 TransferStatistics transferStatistics;
-                // AbsolutePath stays percent-encoded, so a path with spaces is written as "%20".
-                // FileMode.Create overwrites any existing file.
-                using (var destinationStream = new FileStream(destinationUri.AbsolutePath, FileMode.Create))
+                // LocalPath is the decoded path. FileMode.Create overwrites any existing file.
+                using (var destinationStream = new FileStream(destinationUri.LocalPath, FileMode.Create))
                 {
                     transferStatistics = WebThrottle.CopyStreamWithThrottle(fileStream, destinationStream, BitRateKbps, cancellationToken);
                 }
