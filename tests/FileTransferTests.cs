@@ -81,7 +81,7 @@ namespace Sydaro.Tests
         [Fact]
         public void ThrottledTransferIsSlowedDown()
         {
-            var source = MakeFile("source.bin", 8000);
+            var source = MakeFile("source.bin", 80000);
             var destination = Path.Combine(_dir, "copy.bin");
 
             var response = WebClientFactory.CreateFileDownload(ThrottleRate.MIN_KBPS).DownloadFile(new Uri(source).AbsoluteUri, destination, null, CancellationToken.None);
