@@ -32,6 +32,17 @@ namespace Sydaro.Tests
             return server;
         }
 
+        /// <summary>
+        /// Waits for the program to end and returns all that it printed, standard error last.
+        /// </summary>
+        public string Output()
+        {
+            var error = Process.StandardError.ReadToEndAsync();
+            string output = Process.StandardOutput.ReadToEnd();
+            Process.WaitForExit();
+            return output + error.Result;
+        }
+
         public static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
