@@ -221,9 +221,9 @@ namespace Sydaro.Infinity.Service.Daemon
 						);
 					}
 				} catch (Exception e) {
-					// Connection, encoding and read failures end up here and print only the
-					// message, so the process still exits with status 0.
-					Console.WriteLine(e.Message);
+					// Connection, encoding and read failures end up here, print the message and
+					// exit with status 1.
+					FailureExit(e.Message);
 				}
 				break;
 			}
