@@ -121,6 +121,35 @@ namespace Sydaro.Tests
         }
 
         [Fact]
+        public void CancelledHttpDownloadIsNotReportedOk()
+        {
+            var destination = Path.Combine(_dir, "copy.bin");
+
+            var response = WebClientFactory.CreateFileDownload().DownloadFile(_httpBase + "file", destination, null, new CancellationToken(true));
+
+            Assert.Equal(HttpStatusCode.SeeOther, response.StatusCode);
+            Assert.False(File.Exists(destination));
+        }
+
+        [Fact]
+        public void DownloadOverFtpCopiesTheWholeFile()
+        {
+            // start-servers.sh serves /home/sydaro-test over ftp on 127.0.0.1:2121.
+            File.WriteAllBytes("/home/sydaro-test/" + _name, Content(3000));
+            var destination = Path.Combine(_dir, "copy.bin");
+
+            var response = WebClientFactory.CreateFileDownload().DownloadFile("ftp://127.0.0.1:2121/" + _name, destination, null, CancellationToken.None);
+            File.Delete("/home/sydaro-test/" + _name);
+
+            Assert.True(response.IndicatesSuccess, response.ErrorMsg);
+            Assert.Equal(Content(3000), File.ReadAllBytes(destination));
+
+            var missing = WebClientFactory.CreateFileDownload().DownloadFile("ftp://127.0.0.1:2121/missing", destination, null, CancellationToken.None);
+            Assert.Equal(HttpStatusCode.SeeOther, missing.StatusCode);
+            Assert.Contains("550", missing.ErrorMsg);
+        }
+
+        [Fact]
         public void FilePathWithASpaceWorksBothWays()
         {
             var source = MakeFile(1000);
@@ -148,6 +177,19 @@ namespace Sydaro.Tests
             Assert.True(shorter.IndicatesSuccess, shorter.ErrorMsg);
             Assert.Equal(Content(100), File.ReadAllBytes(remote));
             File.Delete(remote);
+        }
+
+        [Fact]
+        public void SftpGoesThroughAnHttpProxyWithoutCredentials()
+        {
+            using (var proxy = new ConnectProxy())
+            {
+                var response = WebClientFactory.CreateFileUpload().PutFile(MakeFile(1000), SftpBase + "sftp-tests", new WebProxy(proxy.Uri));
+
+                Assert.True(response.IndicatesSuccess, response.ErrorMsg);
+                Assert.Equal(new[] { "127.0.0.1:2222" }, proxy.Targets);
+                File.Delete("/home/sydaro-test/sftp-tests/" + _name);
+            }
         }
 
         [Fact]

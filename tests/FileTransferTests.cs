@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Net;
 using System.Threading;
 using Sydaro.Foundations.WebClient;
 using Xunit;
@@ -51,15 +52,18 @@ namespace Sydaro.Tests
         }
 
         [Fact]
-        public void CancelledDownloadLeavesNoFile()
+        public void CancelledCopiesAreNotOkAndADownloadLeavesNoFile()
         {
             var source = MakeFile("source.bin", 1000);
             var destination = Path.Combine(_dir, "copy.bin");
 
             var response = WebClientFactory.CreateFileDownload().DownloadFile(new Uri(source).AbsoluteUri, destination, null, new CancellationToken(true));
+            var upload = WebClientFactory.CreateFileUpload().PutFile(source, new Uri(Directory.CreateDirectory(Path.Combine(_dir, "out")).FullName).AbsoluteUri, null, new CancellationToken(true));
 
             Assert.False(response.IndicatesSuccess);
+            Assert.Equal(HttpStatusCode.SeeOther, response.StatusCode);
             Assert.False(File.Exists(destination));
+            Assert.Equal(HttpStatusCode.SeeOther, upload.StatusCode);
         }
 
         [Fact]

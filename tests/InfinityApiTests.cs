@@ -83,6 +83,19 @@ namespace Sydaro.Tests
         }
 
         [Fact]
+        public void ThrottledSubmitKeepsToTheRate()
+        {
+            var bytes = new byte[400000];
+            new Random(1).NextBytes(bytes);
+
+            var put = WebClientFactory.CreateInfinityApiUpload(InfinityApiFixture.Key, 6400, _api.Uri).PutFile(new MemoryStream(bytes), "0123456789abcdef");
+
+            Assert.True(put.IndicatesSuccess, put.ErrorMsg);
+            // 6400 kbps is 800 bytes a millisecond: 400000 bytes take 500 ms.
+            Assert.True(put.TransferDuration.TotalMilliseconds >= 450, put.TransferDuration.ToString());
+        }
+
+        [Fact]
         public void EmptyConfirmCodeThrows()
         {
             Assert.Throws<ArgumentException>(() => WebClientFactory.CreateInfinityApiUpload(InfinityApiFixture.Key, 0, _api.Uri).PutFile(new MemoryStream(new byte[100]), ""));

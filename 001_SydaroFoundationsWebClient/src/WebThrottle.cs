@@ -63,16 +63,14 @@ namespace Sydaro.Foundations.WebClient
             if (kbps == 0)
             {
                 // An unlimited rate is modelled as the largest uint, making the sleep time
-                // computed below always zero.
+                // computed below never positive.
                 kbps = uint.MaxValue;
             }
 
-            // This is uint arithmetic and can wrap. For example, 128 kbps gives 128000 / 8000 = 16
-            // bytes per ms, but uint.MaxValue * 1000 wraps before the division. Any kbps below 8
-            // gives zero, which would make the later division by zero throw.
-            long speedBytesPerMs = (kbps * BitsPerKiloBit) / (BitsPerByte * MsInSecond);
+            // For example, 128 kbps gives 128000 / 8000 = 16 bytes per ms, and 4 kbps half a byte.
+            double speedBytesPerMs = (kbps * (double)BitsPerKiloBit) / (BitsPerByte * MsInSecond);
 
-            int bytesWritten = 0;
+            long bytesWritten = 0;
             Instant startTime = SystemClock.Instance.GetCurrentInstant();
             Duration totalElapsed;
 
@@ -104,12 +102,13 @@ namespace Sydaro.Foundations.WebClient
                     int traceStepTimeMs = Convert.ToInt32((currentEnd - currentStart).TotalMilliseconds) + 1;
                     int bytesSentInTraceStep = (int)(writeBytesRead / traceStepTimeMs);
 
-                    // The pause equals the observed rate of this step divided by the target rate.
-                    // For example, 81920 bytes written in 9 ms (10 with the added ms) gives 8192
-                    // bytes per ms; at 16 bytes per ms that makes a sleep of 512 ms.
-                    int sleepTime = (int)(bytesSentInTraceStep / speedBytesPerMs);
+                    // The pause stretches this step to the time its bytes take at the target rate:
+                    // the observed rate over the target rate, less one, times the step's time. For
+                    // example, 81920 bytes written in 9 ms (10 with the added ms) gives 8192 bytes
+                    // per ms; at 16 bytes per ms that makes a sleep of 511 * 10 = 5110 ms.
+                    int sleepTime = (int)((bytesSentInTraceStep / speedBytesPerMs - 1) * traceStepTimeMs);
 
-                    if (sleepTime != 0)
+                    if (sleepTime > 0)
                     {
                         Thread.Sleep(sleepTime);
                     }

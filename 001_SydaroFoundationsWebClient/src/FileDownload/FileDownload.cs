@@ -23,7 +23,7 @@ namespace Sydaro.Foundations.WebClient.FileDownload
         {
             protected override WebRequest GetWebRequest(Uri address)
             {
-                return (HttpWebRequest)base.GetWebRequest(address);
+                return base.GetWebRequest(address);
             }
         }
 
@@ -80,7 +80,7 @@ namespace Sydaro.Foundations.WebClient.FileDownload
                         using (var fileStream = File.Create(destinationPath, MaxBufferSizeBytes))
                         {
                             stats = WebThrottle.CopyStreamWithThrottle(responseStream, fileStream, BitRateKbps, cancellationToken);
-                            webClientResponse = new WebClientResponse(stats);
+                            webClientResponse = new WebClientResponse(stats.TransferFinished ? HttpStatusCode.OK : HttpStatusCode.SeeOther, stats);
                         }
                     }
                 }
@@ -91,10 +91,11 @@ namespace Sydaro.Foundations.WebClient.FileDownload
                     else
                         _log.Error(we.Message);
 
+                    // An ftp error carries an FtpWebResponse, which has no HTTP status.
                     var result = HttpStatusCode.SeeOther;
-                    var resp = we.Response;
+                    var resp = we.Response as HttpWebResponse;
                     if (resp != null)
-                        result = ((HttpWebResponse)resp).StatusCode;
+                        result = resp.StatusCode;
 
                     webClientResponse = new WebClientResponse(stats)
                     {
@@ -159,9 +160,8 @@ namespace Sydaro.Foundations.WebClient.FileDownload
                     }
                 }
 
-                // OK is returned even when cancelled; the finally block then deletes the partial
-                // copy while the response still reads OK.
-                response = new WebClientResponse(HttpStatusCode.OK, stats);
+                // A cancelled copy is not OK; the finally block deletes what it left.
+                response = new WebClientResponse(stats.TransferFinished ? HttpStatusCode.OK : HttpStatusCode.SeeOther, stats);
             }
             catch (Exception e)
             {

@@ -62,9 +62,8 @@ namespace Sydaro.Foundations.WebClient.FileUpload
                 throw new ArgumentException("uri empty or null", nameof(uriString));
 
             Uri destinationUri;
-            // The file name is appended after a slash, so a base URI that already ends in "/"
-            // yields a double slash in the path.
-            if (!Uri.TryCreate(uriString + "/" + fileName, UriKind.Absolute, out destinationUri))
+            // The file name is appended after one slash, whether or not the base URI ends in "/".
+            if (!Uri.TryCreate(uriString.TrimEnd('/') + "/" + fileName, UriKind.Absolute, out destinationUri))
                 throw new ArgumentException("Invalid Uri", uriString);
 
             // Checked again here because callers may pass any stream; the path overload has
@@ -130,10 +129,10 @@ namespace Sydaro.Foundations.WebClient.FileUpload
 
             // Set up the service configuration
             var config = new AmazonS3Config { RegionEndpoint = s3Uri.Region };
-            if (iWebProxy != null)
+            // GetProxy returns the destination itself when the proxy is bypassed, so a bypassed
+            // proxy is not set.
+            if (iWebProxy != null && !iWebProxy.IsBypassed(destinationUri))
             {
-                // GetProxy returns the destination itself when the proxy is bypassed, and then
-                // that host is used as the proxy.
                 var proxyUri = iWebProxy.GetProxy(destinationUri);
                 config.ProxyCredentials = iWebProxy.Credentials;
                 config.ProxyHost = proxyUri.DnsSafeHost;
@@ -320,13 +319,13 @@ namespace Sydaro.Foundations.WebClient.FileUpload
             if (webProxy != null && !webProxy.IsBypassed(destinationUri))
             {
                 var proxyUri = webProxy.GetProxy(destinationUri);
-                // Proxy credentials are assumed to exist; a proxy with null Credentials throws
-                // here, outside the try below, and is caught by PutFile.
-                var networkCredential = webProxy.Credentials.GetCredential(destinationUri, string.Empty);
-                var proxyUserName = networkCredential.UserName;
-                var proxyPassword = networkCredential.Password;
-                // The proxy is always treated as SOCKS5, whatever scheme the proxy URI has.
-                connInfo = new ConnectionInfo(host, port, userName, ProxyTypes.Socks5, proxyUri.Host, proxyUri.Port, proxyUserName, proxyPassword, authMethod);
+                // A proxy without Credentials is used without authentication.
+                var networkCredential = webProxy.Credentials?.GetCredential(destinationUri, string.Empty);
+                var proxyUserName = networkCredential?.UserName;
+                var proxyPassword = networkCredential?.Password;
+                // An http proxy is asked for a CONNECT tunnel; any other is treated as SOCKS5.
+                var proxyType = proxyUri.Scheme == Uri.UriSchemeHttp ? ProxyTypes.Http : ProxyTypes.Socks5;
+                connInfo = new ConnectionInfo(host, port, userName, proxyType, proxyUri.Host, proxyUri.Port, proxyUserName, proxyPassword, authMethod);
             }
             else
             {
@@ -385,9 +384,8 @@ namespace Sydaro.Foundations.WebClient.FileUpload
                     transferStatistics = WebThrottle.CopyStreamWithThrottle(fileStream, destinationStream, BitRateKbps, cancellationToken);
                 }
 
-                // Reports OK even if the copy stopped on cancellation; the statistics show whether
-                // it finished.
-                return new WebClientResponse(HttpStatusCode.OK, transferStatistics);
+                // A copy stopped by cancellation is not OK; the statistics show how far it got.
+                return new WebClientResponse(transferStatistics.TransferFinished ? HttpStatusCode.OK : HttpStatusCode.SeeOther, transferStatistics);
             }
             catch (Exception e)
             {

@@ -103,11 +103,11 @@ namespace Sydaro.Foundations.WebClient.InfinityApiQuery
                 // More than 32 hashes throws; callers must split larger sets into batches.
                 throw new ArgumentException($"Max of {MAX_NUM_HASHES} hashes supported", nameof(hashes));
             }
-            WebProxy = webProxy;
             string responseText;
             try
             {
-                var request = CreateQuery(hashes, Uri, options);
+                // A proxy given to this call is used for it alone; otherwise the constructor's.
+                var request = CreateQuery(hashes, Uri, options, webProxy ?? WebProxy);
                 // With no token, the plain blocking call is used and the request's own Timeout
                 // applies. With a token, the async path below is used.
                 responseText = cancellationToken == CancellationToken.None ? GetQueryResponse(request) : GetQueryResponse(request, cancellationToken);
@@ -138,15 +138,16 @@ namespace Sydaro.Foundations.WebClient.InfinityApiQuery
         /// Creates a web request instance
         /// </summary>
         /// <param name="uri">uri of the request</param>
+        /// <param name="webProxy">web proxy of the request, if any</param>
         /// <returns>WebRequest instance</returns>
-        private HttpWebRequest CreateWebRequest(Uri uri)
+        private HttpWebRequest CreateWebRequest(Uri uri, IWebProxy webProxy)
         {
             var webRequest = (HttpWebRequest) WebRequest.Create(uri);
             webRequest.Method = RequestType;
             // This sets the Content-Type header literally to the string "Content-Type".
             webRequest.ContentType = "Content-Type";
             webRequest.CachePolicy = new RequestCachePolicy(RequestCacheLevel);
-            webRequest.Proxy = WebProxy;
+            webRequest.Proxy = webProxy;
             // The indexer replaces any existing value of the header, unlike Headers.Add.
             webRequest.Headers[AuthHeader] = ApiKey;
             return webRequest;
@@ -158,8 +159,9 @@ namespace Sydaro.Foundations.WebClient.InfinityApiQuery
         /// <param name="hashes">array of hashes to be queried in the Sydaro cloud</param>
         /// <param name="uriString">Base URL of the Sydaro API endpoint</param>
         /// <param name="options">Valid options are 1 (commonly seen information), 2 (extended information)</param>
+        /// <param name="webProxy">web proxy of the request, if any</param>
         /// <returns>WebRequest instance</returns>
-        private HttpWebRequest CreateQuery(ICollection<string> hashes, string uriString, QueryOptions options)
+        private HttpWebRequest CreateQuery(ICollection<string> hashes, string uriString, QueryOptions options, IWebProxy webProxy)
         {
             if (hashes == null)
             {
@@ -187,7 +189,7 @@ namespace Sydaro.Foundations.WebClient.InfinityApiQuery
                 responseStringBuilder.Append("&m=1");
             }
             // As with uploads, the base URI must end with a slash.
-            return CreateWebRequest(new Uri(uriString + responseStringBuilder));
+            return CreateWebRequest(new Uri(uriString + responseStringBuilder), webProxy);
         }
 
         /// <summary>
@@ -292,8 +294,8 @@ namespace Sydaro.Foundations.WebClient.InfinityApiQuery
         private static InfinityApiQueryResponse CreateInfinityApiResponse(Dictionary<string, QueryResponse> rawData)
         {
             var response = new InfinityApiQueryResponse();
-            // This throws if rawData is null, for example when the response body is empty.
-            foreach (KeyValuePair<string, QueryResponse> item in rawData)
+            // An empty response body deserializes to null and adds no responses.
+            foreach (KeyValuePair<string, QueryResponse> item in rawData ?? new Dictionary<string, QueryResponse>())
             {
                 QueryResponse infinityResponse = item.Value;
                 // The dictionary key is copied into Sha256Hash even when the queried hash was

@@ -160,9 +160,8 @@ namespace Sydaro.Foundations.WebClient.InfinityApiUpload
                 ? new InfinityApiPutResponse(fileTransferStatistics.BytesTransferred,
                     fileTransferStatistics.TransferDuration) { Finished = fileTransferStatistics.TransferFinished }
                 : new InfinityApiPutResponse();
-            // This throws if the deserialized result is null, for example when the reply body is
-            // empty.
-            foreach (KeyValuePair<string, PutResponse> item in responses)
+            // An empty reply body deserializes to null and adds no confirm codes.
+            foreach (KeyValuePair<string, PutResponse> item in responses ?? new Dictionary<string, PutResponse>())
             {
                 response2.ConfirmCodes.Add(item.Key, item.Value);
             }

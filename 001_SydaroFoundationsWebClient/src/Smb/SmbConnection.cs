@@ -137,8 +137,8 @@ namespace Sydaro.Foundations.WebClient.Smb
             string networkPath = @"\\" + sourceUri.Host + sourceUri.LocalPath.Replace('/', '\\');
             TransferStatistics transferStatistics;
             // FileMode.Open throws if the file is missing, and this exception is not caught here.
-            // The copy is not throttled and cannot be cancelled.
-            using (Stream sourceFileStream = new FileStream(networkPath, FileMode.Open))
+            // The file is opened for reading alone. The copy is not throttled and cannot be cancelled.
+            using (Stream sourceFileStream = new FileStream(networkPath, FileMode.Open, FileAccess.Read))
             {
                 transferStatistics = WebThrottle.CopyStreamWithThrottle(sourceFileStream, destinationStream);
             }
