@@ -38,7 +38,7 @@ namespace Sydaro.Foundations.WebClient.InfinityApiQuery
         /// <summary>
         /// Web proxy, if any
         /// </summary>
-        private IWebProxy WebProxy { get; set; }
+        private IWebProxy WebProxy { get; }
 
         /// <summary>
         /// Sydaro API Key
