@@ -23,7 +23,7 @@ namespace Sydaro.Foundations.WebClient
             {
                 // Zero is let through as meaning no limit; any other value must lie between 128
                 // and 655000 kbps inclusive, or the setter throws before the field changes.
-                if ((value != 0) && (value < 128 || value > 655000))
+                if ((value != 0) && (value < ThrottleRate.MIN_KBPS || value > ThrottleRate.MAX_KBPS))
                     throw new ArgumentOutOfRangeException(nameof(value));
 
                 _bitRateKbps = value;

@@ -27,7 +27,7 @@ namespace Sydaro.Foundations.WebClient
         /// <summary>
         /// Allowed range and default value of the throttle in kilobits per second.
         /// </summary>
-        public static readonly IBoundedDefault<uint> KiloBitsPerSecondRange = new BoundedDefault<uint>(defaultValue: (uint)128, minimumThreshold: (uint)0, maximumThreshold: (uint)655000);
+        public static readonly IBoundedDefault<uint> KiloBitsPerSecondRange = new BoundedDefault<uint>(defaultValue: ThrottleRate.MIN_KBPS, minimumThreshold: 0, maximumThreshold: ThrottleRate.MAX_KBPS);
 
         /// <summary>
         /// This method does sends the stream with throttle.
@@ -79,34 +79,34 @@ namespace Sydaro.Foundations.WebClient
             {
                 do
                 {
-                    Task<int> writeBytesReadTask = sourceStream.ReadAsync(buffer, 0, buffer.Length, cancellationToken);
+                    Task<int> readTask = sourceStream.ReadAsync(buffer, 0, buffer.Length, cancellationToken);
                     // Waiting with the token makes a cancellation surface as
                     // OperationCanceledException, which is caught below and reported as an
                     // unfinished transfer.
-                    writeBytesReadTask.Wait(cancellationToken);
-                    int writeBytesRead = writeBytesReadTask.Result;
+                    readTask.Wait(cancellationToken);
+                    int bytesRead = readTask.Result;
 
                     // A read of zero bytes marks the end of the source and is the only normal way
                     // out of the loop.
-                    if (writeBytesRead == 0)
+                    if (bytesRead == 0)
                         break;
 
                     Instant currentStart = SystemClock.Instance.GetCurrentInstant();
-                    Task writeBytesWritten = targetStream.WriteAsync(buffer, 0, writeBytesRead, cancellationToken);
-                    writeBytesWritten.Wait(cancellationToken);
+                    Task writeTask = targetStream.WriteAsync(buffer, 0, bytesRead, cancellationToken);
+                    writeTask.Wait(cancellationToken);
                     Instant currentEnd = SystemClock.Instance.GetCurrentInstant();
 
-                    bytesWritten += writeBytesRead;
+                    bytesWritten += bytesRead;
 
                     // Handles 0 ms transfers.
                     int traceStepTimeMs = Convert.ToInt32((currentEnd - currentStart).TotalMilliseconds) + 1;
-                    int bytesSentInTraceStep = (int)(writeBytesRead / traceStepTimeMs);
+                    int bytesPerMsInTraceStep = bytesRead / traceStepTimeMs;
 
                     // The pause stretches this step to the time its bytes take at the target rate:
                     // the observed rate over the target rate, less one, times the step's time. For
                     // example, 81920 bytes written in 9 ms (10 with the added ms) gives 8192 bytes
                     // per ms; at 16 bytes per ms that makes a sleep of 511 * 10 = 5110 ms.
-                    int sleepTime = (int)((bytesSentInTraceStep / speedBytesPerMs - 1) * traceStepTimeMs);
+                    int sleepTime = (int)((bytesPerMsInTraceStep / speedBytesPerMs - 1) * traceStepTimeMs);
 
                     if (sleepTime > 0)
                     {
