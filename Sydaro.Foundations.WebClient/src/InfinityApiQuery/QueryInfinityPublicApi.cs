@@ -174,22 +174,22 @@ namespace Sydaro.Foundations.WebClient.InfinityApiQuery
             // Hashes are joined with commas and then HTML-encoded rather than URL-encoded, so the
             // encoding only changes characters that are special in HTML.
             string encodedHashes = HttpUtility.HtmlEncode(string.Join(",", hashes.ToArray()));
-            StringBuilder responseStringBuilder = new StringBuilder($"q?h={encodedHashes}");
+            StringBuilder queryStringBuilder = new StringBuilder($"q?h={encodedHashes}");
             // Each flag appends its own query parameter, so flags can be combined.
             if ((options & QueryOptions.Classifiers) == QueryOptions.Classifiers)
             {
-                responseStringBuilder.Append("&c=all");
+                queryStringBuilder.Append("&c=all");
             }
             if ((options & QueryOptions.ExtendedInfo) == QueryOptions.ExtendedInfo)
             {
-                responseStringBuilder.Append("&e=1");
+                queryStringBuilder.Append("&e=1");
             }
             if ((options & QueryOptions.ModelStats) == QueryOptions.ModelStats)
             {
-                responseStringBuilder.Append("&m=1");
+                queryStringBuilder.Append("&m=1");
             }
             // As with uploads, the base URI must end with a slash.
-            return CreateWebRequest(new Uri(uriString + responseStringBuilder), webProxy);
+            return CreateWebRequest(new Uri(uriString + queryStringBuilder), webProxy);
         }
 
         /// <summary>
@@ -253,10 +253,8 @@ namespace Sydaro.Foundations.WebClient.InfinityApiQuery
             }
 
 
-            string responseText;
             using (var reader = new StreamReader(responseAsync.Result.GetResponseStream() ?? throw new NullReferenceException("Unexpected null response stream")))
-                responseText = reader.ReadToEnd();
-            return responseText;
+                return reader.ReadToEnd();
         }
 
         /// <summary>

@@ -156,17 +156,17 @@ namespace Sydaro.Foundations.WebClient.InfinityApiUpload
                 };
             }
 
-            var response2 = fileTransferStatistics != null
+            var putResponse = fileTransferStatistics != null
                 ? new InfinityApiPutResponse(fileTransferStatistics.BytesTransferred,
                     fileTransferStatistics.TransferDuration) { Finished = fileTransferStatistics.TransferFinished }
                 : new InfinityApiPutResponse();
             // An empty reply body deserializes to null and adds no confirm codes.
             foreach (KeyValuePair<string, PutResponse> item in responses ?? new Dictionary<string, PutResponse>())
             {
-                response2.ConfirmCodes.Add(item.Key, item.Value);
+                putResponse.ConfirmCodes.Add(item.Key, item.Value);
             }
 
-            return response2;
+            return putResponse;
         }
 
         /// <summary>
@@ -232,7 +232,7 @@ namespace Sydaro.Foundations.WebClient.InfinityApiUpload
             
             try
             {
-                using (var response = (HttpWebResponse)request.GetResponse())
+                using (var response = request.GetResponse())
                 using (var reader = new StreamReader(response.GetResponseStream()))
                     return reader.ReadToEnd();
             }
