@@ -137,7 +137,6 @@ namespace Sydaro.Foundations.WebClient.FileUpload
                 config.ProxyCredentials = iWebProxy.Credentials;
                 config.ProxyHost = proxyUri.DnsSafeHost;
                 config.ProxyPort = proxyUri.Port;
-                config.ProxyCredentials = iWebProxy.Credentials;
             }
 
             // Get the IAmazonS3 service
@@ -176,8 +175,7 @@ namespace Sydaro.Foundations.WebClient.FileUpload
                     transferStatistics.TransferDuration = SystemClock.Instance.GetCurrentInstant() - start;
 
                     // HTTP response is 200 level if successfully uploaded
-                    var webClientResponse = new WebClientResponse(putResponse.HttpStatusCode, transferStatistics);
-                    return webClientResponse;
+                    return new WebClientResponse(putResponse.HttpStatusCode, transferStatistics);
                 }
                 catch (AmazonS3Exception ae)
                 {
@@ -217,8 +215,7 @@ namespace Sydaro.Foundations.WebClient.FileUpload
                 if (!cancellationToken.IsCancellationRequested)
                 {
                     var result = GetPutResponse(webRequest);
-                    var response = new WebClientResponse(result, stats);
-                    return response;
+                    return new WebClientResponse(result, stats);
                 }
                 else
                 {
@@ -245,13 +242,12 @@ namespace Sydaro.Foundations.WebClient.FileUpload
                 if (resp != null)
                     result = ((HttpWebResponse)resp).StatusCode;
 
-                var webClientResponse = new WebClientResponse(stats)
+                return new WebClientResponse(stats)
                 {
                     ErrorMsg = we.Message,
                     ExceptionStatus = we.Status,
                     StatusCode = result
                 };
-                return webClientResponse;
             }
             catch (System.Security.SecurityException se)
             {

@@ -143,8 +143,7 @@ namespace Sydaro.Foundations.WebClient.Smb
                 transferStatistics = WebThrottle.CopyStreamWithThrottle(sourceFileStream, destinationStream);
             }
             _log?.Debug("Successfully downloaded file from " + networkPath);
-            response = new WebClientResponse(System.Net.HttpStatusCode.OK, transferStatistics);
-            return response;
+            return new WebClientResponse(System.Net.HttpStatusCode.OK, transferStatistics);
         }
 
         public IWebClientResponse CopyFile(Uri destinationUri, Stream sourceFileStream, uint bitRateKbps, CancellationToken cancellationToken)
@@ -164,8 +163,7 @@ namespace Sydaro.Foundations.WebClient.Smb
                 transferStatistics = WebThrottle.CopyStreamWithThrottle(sourceFileStream, destinationFileStream, bitRateKbps, cancellationToken);
             }
             _log?.Debug("Successfully wrote file to path " + networkPath);
-            response = new WebClientResponse(System.Net.HttpStatusCode.OK, transferStatistics);
-            return response;
+            return new WebClientResponse(System.Net.HttpStatusCode.OK, transferStatistics);
         }
 
         public void Dispose()
