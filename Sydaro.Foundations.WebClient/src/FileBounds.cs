@@ -2,7 +2,7 @@ namespace Sydaro.Foundations.WebClient
 {
     /// <summary>
     /// Inclusive byte limits checked by the upload entry points; the download limits are not read
-    /// by the code shown here.
+    /// by this library.
     /// </summary>
     public static class FileBounds
     {
